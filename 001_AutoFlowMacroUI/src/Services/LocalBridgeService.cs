@@ -1,0 +1,434 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Net.WebSockets;
+using System.IO;
+
+namespace AutoFlowMacro.UI.Services;
+
+/// <summary>
+/// Service HTTP local pour exposer la liste des macros récemment chargées en GUI.
+/// Endpoints :
+/// - GET /ping (ou /) -> nom de l'application et version
+/// - GET /macros -> tableau JSON des fichiers (du plus récent au plus ancien)
+/// - GET /favorites -> tableau JSON des favoris (sans dedup avec recents)
+/// - POST /favorites {"path":"..."} -> ajoute
+/// - DELETE /favorites {"path":"..."} -> retire
+/// - POST /run {"path":"..."} -> charge et exécute la macro (mode headless sans UI)
+/// - POST /capture -> transmet l'image annotée envoyée par le viewer
+/// - WebSocket /ws -> push temps réel JSON et réception des commandes { "cmd": ... }
+/// </summary>
+public sealed class LocalBridgeService : IDisposable
+{
+    private HttpListener? _listener;
+    private CancellationTokenSource? _cts;
+    private Task? _loop;
+    private readonly Func<IReadOnlyList<string>> _recentProvider;
+    private readonly Func<string> _tokenProvider;
+    private readonly Func<string /* path */, bool /* headless */, Task<int>>? _runHandler;
+    private readonly IList<string>? _favorites;
+    private readonly Action? _favoritesPersist;
+    private readonly Action<string /* cmd */>? _commandHandler; // commandes WS entrantes (start/stop)
+    private readonly Action<string /* base64 */>? _captureHandler; // upload image annotée depuis le viewer
+    private readonly List<WebSocket> _wsClients = new();
+    private readonly object _wsLock = new();
+
+    public int Port { get; private set; }
+    public bool IsRunning => _listener?.IsListening == true;
+
+    public LocalBridgeService(Func<IReadOnlyList<string>> recentProvider, Func<string> tokenProvider,
+        Func<string, bool, Task<int>>? runHandler = null,
+        IList<string>? favorites = null,
+        Action? favoritesPersist = null,
+        Action<string>? commandHandler = null,
+        Action<string>? captureHandler = null)
+    {
+        _recentProvider = recentProvider;
+        _tokenProvider = tokenProvider;
+        _runHandler = runHandler;
+        _favorites = favorites;
+        _favoritesPersist = favoritesPersist;
+        _commandHandler = commandHandler;
+        _captureHandler = captureHandler;
+    }
+
+    public void Start(int port)
+    {
+        if (IsRunning && Port == port) return;
+        Stop();
+        try
+        {
+            _listener = new HttpListener();
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            Port = port;
+            _cts = new CancellationTokenSource();
+            _loop = Task.Run(() => AcceptLoopAsync(_cts.Token));
+        }
+        catch
+        {
+            _listener = null;
+        }
+    }
+
+    public void Stop()
+    {
+        try
+        {
+            _cts?.Cancel();
+            _listener?.Stop();
+            _listener?.Close();
+        }
+        catch { }
+        _listener = null;
+        _loop = null;
+    }
+
+    private async Task AcceptLoopAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested && _listener?.IsListening == true)
+        {
+            HttpListenerContext ctx;
+            try
+            {
+                ctx = await _listener.GetContextAsync().ConfigureAwait(false);
+            }
+            catch
+            {
+                break;
+            }
+            _ = Task.Run(() => HandleAsync(ctx));
+        }
+    }
+
+    private async Task HandleAsync(HttpListenerContext ctx)
+    {
+        try
+        {
+            // CORS — on autorise tout côté local (le viewer charge depuis file:// ou localhost).
+            ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
+            ctx.Response.AddHeader("Access-Control-Allow-Headers", "X-AutoFlowMacro-Token, Content-Type");
+
+            var path = (ctx.Request.Url?.AbsolutePath ?? "/").TrimEnd('/').ToLowerInvariant();
+            switch (path)
+            {
+                case "/macros":
+                    if (!IsAuthorized(ctx))
+                    {
+                        ctx.Response.StatusCode = 401;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    var list = _recentProvider();
+                    await WriteJsonAsync(ctx, list).ConfigureAwait(false);
+                    break;
+
+                case "/run":
+                    if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
+                    {
+                        ctx.Response.StatusCode = 405;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    if (!IsAuthorized(ctx))
+                    {
+                        ctx.Response.StatusCode = 401;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    if (_runHandler == null)
+                    {
+                        ctx.Response.StatusCode = 501;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    using (var reader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding))
+                    {
+                        var body = await reader.ReadToEndAsync().ConfigureAwait(false);
+                        string? requestedPath = null;
+                        var headless = false;
+                        try
+                        {
+                            using var doc = JsonDocument.Parse(body);
+                            if (doc.RootElement.TryGetProperty("path", out var pp)) requestedPath = pp.GetString();
+                            if (doc.RootElement.TryGetProperty("headless", out var he) && he.ValueKind == JsonValueKind.True)
+                                headless = true;
+                        }
+                        catch { }
+                        if (string.IsNullOrWhiteSpace(requestedPath))
+                        {
+                            ctx.Response.StatusCode = 400;
+                            ctx.Response.Close();
+                            return;
+                        }
+                        // Sécurité : on ne lance que les chemins dans recents OU les favoris
+                        var allowed = _recentProvider().Any(p => string.Equals(p, requestedPath, StringComparison.OrdinalIgnoreCase))
+                                      || (_favorites?.Any(p => string.Equals(p, requestedPath, StringComparison.OrdinalIgnoreCase)) == true);
+                        if (!allowed)
+                        {
+                            ctx.Response.StatusCode = 404;
+                            ctx.Response.Close();
+                            return;
+                        }
+                        var code = await _runHandler(requestedPath, headless).ConfigureAwait(false);
+                        ctx.Response.StatusCode = code;
+                        ctx.Response.Close();
+                    }
+                    break;
+
+                case "/favorites":
+                    if (!IsAuthorized(ctx))
+                    {
+                        ctx.Response.StatusCode = 401;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    if (_favorites == null)
+                    {
+                        ctx.Response.StatusCode = 501;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    var favMethod = ctx.Request.HttpMethod.ToUpperInvariant();
+                    if (favMethod == "GET")
+                    {
+                        await WriteJsonAsync(ctx, _favorites.ToList()).ConfigureAwait(false);
+                        break;
+                    }
+                    if (favMethod == "POST" || favMethod == "DELETE")
+                    {
+                        using var rdr = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding);
+                        var body = await rdr.ReadToEndAsync().ConfigureAwait(false);
+                        string? favPath = null;
+                        try
+                        {
+                            using var doc = JsonDocument.Parse(body);
+                            if (doc.RootElement.TryGetProperty("path", out var pp)) favPath = pp.GetString();
+                        }
+                        catch { }
+                        if (string.IsNullOrWhiteSpace(favPath))
+                        {
+                            ctx.Response.StatusCode = 400;
+                            ctx.Response.Close();
+                            return;
+                        }
+                        if (favMethod == "POST")
+                        {
+                            // Sécurité : seules les paths déjà connus en recents/cache peuvent être mis en favoris
+                            var known = _recentProvider().Any(p => string.Equals(p, favPath, StringComparison.OrdinalIgnoreCase));
+                            if (!known)
+                            {
+                                ctx.Response.StatusCode = 404;
+                                ctx.Response.Close();
+                                return;
+                            }
+                            if (!_favorites.Any(p => string.Equals(p, favPath, StringComparison.OrdinalIgnoreCase)))
+                            {
+                                _favorites.Add(favPath);
+                                _favoritesPersist?.Invoke();
+                            }
+                            ctx.Response.StatusCode = 200;
+                            ctx.Response.Close();
+                        }
+                        else // DELETE
+                        {
+                            // Retire toutes les occurrences du chemin dans la collection passée
+                            // (cohérent avec _favorites.Add qui évite déjà le doublon — on fait la même
+                            // chose en négatif au cas où une intégration externe aurait injecté un doublon).
+                            for (int i = _favorites.Count - 1; i >= 0; i--)
+                            {
+                                if (string.Equals(_favorites[i], favPath, StringComparison.OrdinalIgnoreCase))
+                                    _favorites.RemoveAt(i);
+                            }
+                            _favoritesPersist?.Invoke();
+                            ctx.Response.StatusCode = 200;
+                            ctx.Response.Close();
+                        }
+                        break;
+                    }
+                    ctx.Response.StatusCode = 405;
+                    ctx.Response.Close();
+                    break;
+
+                case "/capture":
+                    // Le viewer upload l'image annotée en POST { b64: "<base64>" }
+                    if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
+                    {
+                        ctx.Response.StatusCode = 405;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    if (!IsAuthorized(ctx))
+                    {
+                        ctx.Response.StatusCode = 401;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    if (_captureHandler == null)
+                    {
+                        ctx.Response.StatusCode = 501;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    using (var cReader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding))
+                    {
+                        var body = await cReader.ReadToEndAsync().ConfigureAwait(false);
+                        _captureHandler(body);
+                        ctx.Response.StatusCode = 200;
+                        ctx.Response.Close();
+                    }
+                    break;
+
+                case "/ws":
+                    if (!IsAuthorized(ctx))
+                    {
+                        ctx.Response.StatusCode = 401;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    if (!ctx.Request.IsWebSocketRequest)
+                    {
+                        ctx.Response.StatusCode = 400;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    HttpListenerWebSocketContext wsCtx;
+                    try
+                    {
+                        wsCtx = await ctx.AcceptWebSocketAsync(subProtocol: null).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        ctx.Response.StatusCode = 500;
+                        ctx.Response.Close();
+                        return;
+                    }
+                    var ws = wsCtx.WebSocket;
+                    lock (_wsLock) { _wsClients.Add(ws); }
+                    // Message d'accueil
+                    try
+                    {
+                        var hello = Encoding.UTF8.GetBytes("{\"type\":\"hello\"}");
+                        await ws.SendAsync(hello, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
+                    }
+                    catch { }
+                    // Maintien de la WS jusqu'à déconnexion, en lisant les commandes entrantes
+                    // (viewer web → app : { "cmd": "start" | "stop" }).
+                    var recvBuf = new byte[2048];
+                    Exception? wsLoopFault = null;
+                    try
+                    {
+                        while (ws.State == WebSocketState.Open)
+                        {
+                            try
+                            {
+                                var r = await ws.ReceiveAsync(recvBuf, CancellationToken.None).ConfigureAwait(false);
+                                if (r.MessageType == WebSocketMessageType.Close) break;
+                                if (r.MessageType == WebSocketMessageType.Text && r.Count > 0 && _commandHandler != null)
+                                {
+                                    try
+                                    {
+                                        using var doc = JsonDocument.Parse(recvBuf.AsMemory(0, r.Count));
+                                        if (doc.RootElement.TryGetProperty("cmd", out var cmdEl) &&
+                                            cmdEl.ValueKind == JsonValueKind.String)
+                                        {
+                                            _commandHandler(cmdEl.GetString() ?? "");
+                                        }
+                                    }
+                                    catch { }
+                                }
+                            }
+                            catch
+                            {
+                                break;
+                            }
+                        }
+                    }
+                    catch (Exception ex) { wsLoopFault = ex; }
+                    finally
+                    {
+                        lock (_wsLock) { _wsClients.Remove(ws); }
+                    }
+                    if (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseReceived)
+                    {
+                        try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).ConfigureAwait(false); }
+                        catch { }
+                    }
+                    if (wsLoopFault != null) throw wsLoopFault;
+                    break;
+
+                case "/ping":
+                case "":
+                    // Sonde de disponibilité : nom de l'application et version de l'assembly
+                    var version = typeof(LocalBridgeService).Assembly.GetName().Version;
+                    await WriteJsonAsync(ctx, new { app = "AutoFlowMacro", version = $"{version?.Major}.{version?.Minor}.{version?.Build}" }).ConfigureAwait(false);
+                    break;
+
+                default:
+                    ctx.Response.StatusCode = 404;
+                    ctx.Response.Close();
+                    break;
+            }
+        }
+        catch
+        {
+            try { ctx.Response.Close(); } catch { }
+        }
+    }
+
+    private bool IsAuthorized(HttpListenerContext ctx)
+    {
+        var expected = _tokenProvider();
+        if (string.IsNullOrEmpty(expected)) return true; // pas de token configuré => pas d'auth nécessaire (compatibilité)
+        var provided = ctx.Request.Headers["X-AutoFlowMacro-Token"] ?? ctx.Request.QueryString["token"];
+        return string.Equals(provided, expected, StringComparison.Ordinal);
+    }
+
+    /// <summary>Diffuse un payload JSON à tous les viewers connectés en WebSocket.</summary>
+    public async Task BroadcastAsync(object payload)
+    {
+        var json = JsonSerializer.Serialize(payload);
+        var bytes = Encoding.UTF8.GetBytes(json);
+        List<WebSocket> snapshot;
+        lock (_wsLock) { snapshot = _wsClients.ToList(); }
+        var stale = new List<WebSocket>();
+        foreach (var ws in snapshot)
+        {
+            if (ws.State != WebSocketState.Open)
+            {
+                stale.Add(ws);
+                continue;
+            }
+            try
+            {
+                await ws.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch
+            {
+                stale.Add(ws);
+            }
+        }
+        if (stale.Count > 0)
+        {
+            lock (_wsLock)
+            {
+                foreach (var w in stale) _wsClients.Remove(w);
+            }
+        }
+    }
+
+    private static async Task WriteJsonAsync(HttpListenerContext ctx, object body)
+    {
+        var json = JsonSerializer.Serialize(body);
+        var bytes = Encoding.UTF8.GetBytes(json);
+        ctx.Response.ContentType = "application/json";
+        ctx.Response.ContentLength64 = bytes.Length;
+        await ctx.Response.OutputStream.WriteAsync(bytes).ConfigureAwait(false);
+        ctx.Response.OutputStream.Close();
+    }
+
+    public void Dispose()
+    {
+        Stop();
+    }
+}

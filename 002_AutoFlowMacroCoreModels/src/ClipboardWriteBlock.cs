@@ -1,0 +1,4 @@
+namespace AutoFlowMacro.Core.Models;
+
+/// <summary>Writes text to the system clipboard.</summary>
+public sealed record ClipboardWriteBlock(string Text) : MacroBlock;
