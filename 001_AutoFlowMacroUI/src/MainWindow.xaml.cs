@@ -9,7 +9,7 @@ using System.Windows.Input;
 using AutoFlowMacro.Core.Vision;
 using AutoFlowMacro.Core.Models;
 using AutoFlowMacro.Core.Scheduling;
-using AutoFlowMacro.UI.Converters;
+using AutoFlowMacro.UI.Behaviors;
 using AutoFlowMacro.UI.ViewModels;
 using AutoFlowMacro.UI.Services;
 using AutoFlowMacro.UI.Views;
@@ -897,13 +897,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // currently in settings. The favorites list is passed at creation, so it is that
             // reference, not a new one, that the bridge sees.
             _bridge ??= new LocalBridgeService(
-                getRecent: () => _settings.RecentFiles ?? new List<string>(),
-                getToken: () => _settings.BridgeToken ?? string.Empty,
-                runRequestAsync: HandleBridgeRunRequestAsync,
+                recentProvider: () => _settings.RecentFiles ?? new List<string>(),
+                tokenProvider: () => _settings.BridgeToken ?? string.Empty,
+                runHandler: HandleBridgeRunRequestAsync,
                 favorites: _settings.BridgeFavorites,
-                saveSettings: () => SettingsStore.Save(_settings),
-                commandHook: HandleBridgeCommand,
-                onCaptured: HandleBridgeCapture);
+                favoritesPersist: () => SettingsStore.Save(_settings),
+                commandHandler: HandleBridgeCommand,
+                captureHandler: HandleBridgeCapture);
             _bridge.Start(_settings.BridgePort);
         }
         else
@@ -974,7 +974,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// A headless run builds its own executor and never touches a tab, so it does not appear in the
     /// UI. Its outcome is only written to run history.
     /// </summary>
-    private static async Task RunHeadlessAsync(string path)
+    internal static async Task RunHeadlessAsync(string path)
     {
         var started = DateTime.Now;
         var name = Path.GetFileNameWithoutExtension(path);
@@ -1003,14 +1003,14 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void OnSchedulerClick(object sender, RoutedEventArgs e)
     {
         var dlg = new SchedulerDialog(new FileDialogService(),
-            onListChanged: () =>
+            onTasksChanged: () =>
             {
                 // The schedules are reloaded from the store, because the dialog saves its own copy
                 // and the scheduler's getter reads the _schedules field.
                 _schedules = ScheduleStore.Load();
                 _scheduler?.Reschedule();
             },
-            onRunNow: task => RunScheduledTask(task, true))
+            runNow: task => RunScheduledTask(task, true))
         {
             Owner = this
         };

@@ -264,6 +264,13 @@ public class LocExtension : MarkupExtension
 
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
+        // A plain CLR target, such as a Binding's StringFormat, cannot hold a Binding, so it gets
+        // the current text instead.
+        if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget { TargetProperty: not DependencyProperty })
+        {
+            return LocalizationService.Instance[Key];
+        }
+
         // Creates a Binding to LocalizationService.Instance["KEY"] via its indexer
         return new System.Windows.Data.Binding($"[{Key}]")
         {

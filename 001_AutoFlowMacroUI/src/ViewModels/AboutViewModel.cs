@@ -45,9 +45,9 @@ public partial class AboutViewModel : ObservableObject
 
         LocalizationService.Instance.PropertyChanged += (_, e) =>
         {
-            // Indexer changes arrive as "Item", so Tagline is re-read after a language switch. The
+            // Indexer changes arrive as "Item[]", so Tagline is re-read after a language switch. The
             // handler is never removed, so the singleton keeps this instance alive.
-            if (e.PropertyName == "Item") OnPropertyChanged(nameof(Tagline));
+            if (e.PropertyName == "Item[]") OnPropertyChanged(nameof(Tagline));
         };
     }
 

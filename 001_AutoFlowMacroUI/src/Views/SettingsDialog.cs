@@ -40,7 +40,22 @@ public partial class SettingsDialog : Wpf.Ui.Controls.FluentWindow
             BridgeEnabled = current.BridgeEnabled,
             BridgePort = current.BridgePort,
             UpdateCheckUrl = current.UpdateCheckUrl,
-            PersistVariablesAcrossRuns = current.PersistVariablesAcrossRuns
+            PersistVariablesAcrossRuns = current.PersistVariablesAcrossRuns,
+            // What the dialog does not edit is carried over, so Save keeps it. The favorites stay
+            // the same list because the bridge holds it.
+            RecentFiles = current.RecentFiles,
+            BridgeToken = current.BridgeToken,
+            BridgeFavorites = current.BridgeFavorites,
+            OpenTabPaths = current.OpenTabPaths,
+            ActiveTabIndex = current.ActiveTabIndex,
+            WindowLeft = current.WindowLeft,
+            WindowTop = current.WindowTop,
+            WindowWidth = current.WindowWidth,
+            WindowHeight = current.WindowHeight,
+            WindowMaximized = current.WindowMaximized,
+            PaletteWidth = current.PaletteWidth,
+            InspectorWidth = current.InspectorWidth,
+            TimelineZoom = current.TimelineZoom
         };
         RenderLanguages();
         Render();
