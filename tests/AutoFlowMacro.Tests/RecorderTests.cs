@@ -64,6 +64,18 @@ public class RecorderTests
     }
 
     [Fact]
+    public void A_modifier_still_held_at_the_end_is_released()
+    {
+        // Stopping with Ctrl+F9: F9 is left out, Ctrl went down but not up before the stop.
+        Assert.Equal(
+            [
+                new KeyEventBlock(VirtualKey.LeftControl, KeyEventType.Press),
+                new KeyEventBlock(VirtualKey.LeftControl, KeyEventType.Release),
+            ],
+            Record(false, Key(HookEventKind.KeyDown, 0, VirtualKey.LeftControl), Key(HookEventKind.KeyDown, 0, VirtualKey.F9)));
+    }
+
+    [Fact]
     public void Injected_events_ignored_keys_and_an_up_without_a_down_are_dropped()
     {
         Assert.Empty(Record(false,

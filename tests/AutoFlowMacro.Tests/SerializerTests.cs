@@ -59,6 +59,7 @@ public class SerializerTests
     [Theory]
     [InlineData("{\"Language\": \"en\"}")]
     [InlineData("{\"Blocks\": [{\"$type\": \"teleport\"}]}")]
+    [InlineData("{\"Blocks\": [{\"$type\": \"group\"}]}")]
     [InlineData("not json")]
     public void Text_that_is_not_a_macro_throws_a_clear_error(string json)
     {

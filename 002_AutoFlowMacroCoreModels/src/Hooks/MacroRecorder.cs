@@ -79,10 +79,17 @@ public sealed class MacroRecorder
         }
     }
 
-    /// <summary>The blocks recorded so far.</summary>
+    /// <summary>
+    /// The blocks recorded so far. A modifier still held (one of a stop hotkey such as Ctrl+F9)
+    /// gets its release, so playback does not end with it held down.
+    /// </summary>
     public IReadOnlyList<MacroBlock> Finish()
     {
-        lock (_lock) return _blocks.ToList();
+        lock (_lock)
+        {
+            return _blocks.Concat(_heldKeys.Where(Modifiers.Contains)
+                .Select(key => new KeyEventBlock(key, KeyEventType.Release))).ToList();
+        }
     }
 
     /// <summary>

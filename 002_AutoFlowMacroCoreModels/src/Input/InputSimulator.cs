@@ -28,12 +28,13 @@ public sealed class InputSimulator : IInputSimulator
     public void MoveTo(int x, int y)
     {
         // Absolute coordinates are 0..65535 across the whole virtual desktop, so every monitor is
-        // reachable, including those left of or above the primary one.
+        // reachable, including those left of or above the primary one. Windows takes pixel
+        // N * size / 65536 (rounded down) for N, so N is rounded up to land on the pixel itself.
         int left = GetSystemMetrics(SmXVirtualScreen), top = GetSystemMetrics(SmYVirtualScreen);
         int width = GetSystemMetrics(SmCxVirtualScreen), height = GetSystemMetrics(SmCyVirtualScreen);
         Send(Mouse(MouseMove | MouseAbsolute | MouseVirtualDesk,
-            (int)Math.Round((x - left) * 65535.0 / Math.Max(1, width - 1)),
-            (int)Math.Round((y - top) * 65535.0 / Math.Max(1, height - 1))));
+            (int)(((x - left) * 65536L + width - 1) / Math.Max(1, width)),
+            (int)(((y - top) * 65536L + height - 1) / Math.Max(1, height))));
     }
 
     public void Button(MouseButton button, KeyEventType type) =>

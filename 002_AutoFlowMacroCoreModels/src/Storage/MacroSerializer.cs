@@ -15,6 +15,9 @@ public static class MacroSerializer
     {
         WriteIndented = true,
         AllowOutOfOrderMetadataProperties = true,
+        // A missing or null list (a group without Children, say) is refused rather than loaded.
+        RespectNullableAnnotations = true,
+        RespectRequiredConstructorParameters = true,
         Converters = { new JsonStringEnumConverter() },
     };
 

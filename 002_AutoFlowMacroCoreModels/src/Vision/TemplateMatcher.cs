@@ -15,17 +15,17 @@ public sealed class TemplateMatcher
     /// <summary>
     /// The screen coordinates of the centre of the most similar place (where a click would go) whose
     /// similarity is at least <paramref name="threshold"/>, or null when there is none. The template
-    /// is read from <paramref name="templatePath"/> as given; the search covers
-    /// <paramref name="region"/>, or the whole virtual screen.
+    /// is read from <paramref name="templatePath"/> as given; the search covers the whole virtual
+    /// screen.
     /// </summary>
-    public (int X, int Y)? Find(string templatePath, double threshold, SearchRegion? region = null)
+    public (int X, int Y)? Find(string templatePath, double threshold)
     {
         ImageResult template;
         using (var file = File.OpenRead(templatePath))
         {
             template = ImageResult.FromStream(file, ColorComponents.RedGreenBlue);
         }
-        var area = region ?? _capture.VirtualScreen;
+        var area = _capture.VirtualScreen;
         var screen = ImageResult.FromMemory(_capture.CapturePng(area), ColorComponents.RedGreenBlue);
         int tw = template.Width, th = template.Height, sw = screen.Width, sh = screen.Height;
         if (tw > sw || th > sh) return null;
