@@ -72,6 +72,11 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         {
             SyncRecordingIndicator();
         }
+        else if (e.PropertyName == nameof(ShellViewModel.TimelineZoom))
+        {
+            // The shell saves the zoom itself; the copy here follows, so a later save keeps it.
+            _settings.TimelineZoom = _shell.TimelineZoom;
+        }
     }
 
     private AutoFlowMacro.UI.Views.RecordingIndicatorWindow? _recIndicator;
@@ -335,6 +340,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
     private void OnPreviewDragOver(object sender, System.Windows.DragEventArgs e)
     {
+        // Only file drops are the window's; the timeline's own reorder drag goes on to the list.
+        if (!e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)) return;
         e.Effects = HasJsonDrop(e) ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
         e.Handled = true;
     }
