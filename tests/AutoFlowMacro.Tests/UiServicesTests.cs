@@ -43,14 +43,16 @@ public class LocalizationServiceTests
     }
 }
 
-/// <summary>The stores write under a temporary application-data folder, never the user's.</summary>
+/// <summary>
+/// The stores write under a temporary application-data folder, never the user's: on Linux, where
+/// the tests run, that folder follows XDG_CONFIG_HOME.
+/// </summary>
 public class AppDataStoreTests
 {
     static AppDataStoreTests()
     {
         var root = Path.Combine(Path.GetTempPath(), "afm-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
-        Environment.SetEnvironmentVariable("APPDATA", root);
     }
 
     [Fact]
