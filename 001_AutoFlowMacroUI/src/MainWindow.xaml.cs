@@ -125,6 +125,12 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 SearchBox.SelectAll();
             }));
         }
+        // A ListBox does not scroll to a selection set from code (search, paste, new blocks), so
+        // the row is brought into view once the list has its container.
+        if (e.PropertyName == nameof(MainViewModel.Selected) && _shell.ActiveTab?.Selected is { } selected)
+        {
+            Dispatcher.BeginInvoke(new Action(() => TimelineList.ScrollIntoView(selected)));
+        }
     }
 
     private void SyncTrayIcon()
@@ -163,8 +169,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     Close();
                 });
 
-            // Favorites submenu - dynamic provider avoids recreating the menu
-            // every time settings change.
+            // Favorites submenu - dynamic provider, read on every menu build, so the
+            // rebuild after a bridge change picks up the replaced settings too.
             _tray.FavoritesProvider = () => _settings.BridgeFavorites ?? new List<string>();
             _tray.FavoriteRequested += async path =>
             {
@@ -178,8 +184,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 });
             };
 
-            // Recent submenu - dynamic provider so the tray list reflects
-            // every change to AppSettings.RecentFiles without a manual sync.
+            // Recent submenu - dynamic provider, read on every menu build; the menu is
+            // rebuilt when a file is opened or saved.
             _tray.RecentProvider = () => _settings.RecentFiles ?? new List<string>();
             _tray.RecentRequested += async path =>
             {
@@ -324,11 +330,12 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         if (_shell.IsAnyDirty)
         {
             // The close is cancelled first because the handler is async and WPF reads e.Cancel
-            // synchronously. After the user confirms, Close() runs again and, with nothing dirty,
+            // synchronously. After the user confirms, Close() is queued to run again once this
+            // event has returned (WPF refuses a Close inside Closing) and, with nothing dirty,
             // reaches SaveWindowState.
             e.Cancel = true;
             if (await _shell.ConfirmCloseAllAsync())
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
             else
                 _forceQuit = false;
         }
@@ -380,6 +387,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         recent.Insert(0, path);
         while (recent.Count > 10) recent.RemoveAt(recent.Count - 1);
         SettingsStore.Save(_settings);
+        _tray?.RebuildMenu();
     }
 
     private void OnRecentClick(object sender, System.Windows.RoutedEventArgs e)
@@ -908,7 +916,12 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 tokenProvider: () => _settings.BridgeToken ?? string.Empty,
                 runHandler: HandleBridgeRunRequestAsync,
                 favorites: _settings.BridgeFavorites,
-                favoritesPersist: () => SettingsStore.Save(_settings),
+                favoritesPersist: () =>
+                {
+                    SettingsStore.Save(_settings);
+                    // The bridge calls this from its own thread; the tray menu is rebuilt on the UI thread.
+                    Dispatcher.BeginInvoke(() => _tray?.RebuildMenu());
+                },
                 commandHandler: HandleBridgeCommand,
                 captureHandler: HandleBridgeCapture);
             _bridge.Start(_settings.BridgePort);

@@ -24,7 +24,7 @@ public partial class AboutViewModel : ObservableObject
 
     public string BuildInfo => GetBuildInfo();
 
-    public string KofiUrl => "https://ko-fi.com/exampledev";
+    public string KofiUrl => DonationInfo.KofiUrl;
 
     public string BitcoinAddress => DonationInfo.BitcoinAddress;
 

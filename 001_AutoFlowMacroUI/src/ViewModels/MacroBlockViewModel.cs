@@ -59,6 +59,14 @@ public partial class MacroBlockViewModel : ObservableObject
         }
     }
 
+    /// <summary>Re-reads the localized texts after a language change.</summary>
+    public void RefreshTexts()
+    {
+        OnPropertyChanged(nameof(Kind));
+        OnPropertyChanged(nameof(Summary));
+        OnPropertyChanged(nameof(Issue));
+    }
+
     /// <summary>Localized name of the block's type.</summary>
     public string Kind => LocalizationService.Instance["BlockKind_" + Discriminators[Block.GetType()]];
 

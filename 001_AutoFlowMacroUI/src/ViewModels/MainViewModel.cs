@@ -92,6 +92,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         };
         _autosaveTimer.Tick += (_, _) => WriteAutosave();
         Blocks.CollectionChanged += OnBlocksChanged;
+        L.PropertyChanged += OnLanguageChanged;
         // The shell applies settings only to the tabs it has at start, so a later tab reads the
         // saved ones itself.
         ApplySettings(SettingsStore.Load());
@@ -177,6 +178,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         : Path.GetFileNameWithoutExtension(CurrentFilePath);
 
     private static LocalizationService L => LocalizationService.Instance;
+
+    /// <summary>The service raises its indexer ("Item[]") on a language change; the tab's texts follow it.</summary>
+    private void OnLanguageChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != "Item[]") return;
+        OnPropertyChanged(nameof(DisplayName));
+        foreach (var row in Blocks) row.RefreshTexts();
+    }
 
     // ---------- file ----------
 
@@ -727,9 +736,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (point is null) return;
         MacroBlock? updated = Selected?.Block switch
         {
-            MouseMoveBlock m => m with { X = point.X, Y = point.Y },
-            MouseClickBlock c => c with { X = point.X, Y = point.Y },
-            MouseButtonBlock b => b with { X = point.X, Y = point.Y },
+            // The expressions take the place of X/Y when set, so a picked point clears them.
+            MouseMoveBlock m => m with { X = point.X, Y = point.Y, ExpressionX = null, ExpressionY = null },
+            MouseClickBlock c => c with { X = point.X, Y = point.Y, ExpressionX = null, ExpressionY = null },
+            MouseButtonBlock b => b with { X = point.X, Y = point.Y, ExpressionX = null, ExpressionY = null },
             WaitForPixelColorBlock p => p with { X = point.X, Y = point.Y },
             _ => null,
         };
@@ -1049,8 +1059,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (IsRecording)
         {
             _hookHost.EventRaised -= OnHookEvent;
-            var blocks = _recorder!.Finish();
+            var blocks = _recorder!.Finish().ToList();
             _recorder = null;
+            // The hook sees the Record button's mouse-up before WPF raises Click, so a recording
+            // stopped from the toolbar ends with that click: it and the delay before it are left out.
+            if (blocks.Count > 0 && blocks[^1] is MouseClickBlock { X: int x, Y: int y } && IsOnMainWindow(x, y))
+            {
+                blocks.RemoveAt(blocks.Count - 1);
+                if (blocks.Count > 0 && blocks[^1] is DelayBlock) blocks.RemoveAt(blocks.Count - 1);
+            }
             IsRecording = false;
             InsertBlocks(blocks, Blocks.Count);
             StatusText = L.GetFormat("StatusRecorded", blocks.Count);
@@ -1070,6 +1087,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         StatusText = L["StatusRecording"];
     }
 
+    /// <summary>Whether a point in screen pixels lies on the app's own main window.</summary>
+    private static bool IsOnMainWindow(int x, int y)
+    {
+        if (Application.Current?.MainWindow is not { IsVisible: true } window) return false;
+        var point = window.PointFromScreen(new Point(x, y));
+        return point.X >= 0 && point.Y >= 0 && point.X < window.ActualWidth && point.Y < window.ActualHeight;
+    }
+
     /// <summary>On the hook thread; the recorder is thread-safe. Injected input is playback, not the user.</summary>
     private void OnHookEvent(HookEvent e)
     {
@@ -1078,6 +1103,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
+        L.PropertyChanged -= OnLanguageChanged;
         if (IsRecording) _hookHost.EventRaised -= OnHookEvent;
         _recorder = null;
         _runCts?.Cancel();

@@ -216,13 +216,14 @@ public partial class SettingsDialog : Wpf.Ui.Controls.FluentWindow
         if (MessageBox.Show(this, loc["ClearRecentFilesConfirm"], "AutoFlowMacro", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         // This path reads and writes the stored settings directly, so clearing takes effect at
-        // once even if the dialog is later cancelled. The draft is cleared too, so a following
-        // Save does not write the old list back.
+        // once even if the dialog is later cancelled. The draft's list, which is the window's own,
+        // is cleared too, so the Recent menu empties at once and a following Save does not write
+        // the old list back.
         var current = SettingsStore.Load();
         var removed = current.RecentFiles?.Count ?? 0;
         current.RecentFiles = new List<string>();
         SettingsStore.Save(current);
-        _draft.RecentFiles = new List<string>();
+        _draft.RecentFiles.Clear();
         MessageBox.Show(this, loc.GetFormat("ClearRecentFilesDone", removed), "AutoFlowMacro", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
