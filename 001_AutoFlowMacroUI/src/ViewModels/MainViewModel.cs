@@ -894,8 +894,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             executor = CreateExecutor(script);
-            // Off the UI thread: the executor waits and sends input, the window stays responsive.
-            await Task.Run(() => executor.RunAsync(script, cts.Token));
+            // RunAsync runs on a pool thread, so the window stays responsive while it waits and sends input.
+            await executor.RunAsync(script, cts.Token);
             status = "Completed";
             message = L.GetFormat("PlaybackCompleted", watch.Elapsed.TotalSeconds.ToString("0.0"));
         }
