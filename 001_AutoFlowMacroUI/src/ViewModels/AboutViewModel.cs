@@ -122,8 +122,12 @@ public partial class AboutViewModel : ObservableObject
         using var generator = new QRCodeGenerator();
         using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
         var qr = new PngByteQRCode(data);
-        var png = qr.GetGraphic(pixelsPerModule: 8, drawQuietZones: true);
+        return DecodePng(qr.GetGraphic(pixelsPerModule: 8, drawQuietZones: true));
+    }
 
+    /// <summary>A frozen image decoded from PNG bytes (the QR code here, the picker overlays' frozen screen).</summary>
+    internal static BitmapSource DecodePng(byte[] png)
+    {
         var image = new BitmapImage();
         using var stream = new MemoryStream(png);
         image.BeginInit();

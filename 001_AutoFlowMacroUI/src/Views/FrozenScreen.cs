@@ -1,6 +1,6 @@
-using System.IO;
 using System.Windows.Media.Imaging;
 using AutoFlowMacro.Core.Vision;
+using AutoFlowMacro.UI.ViewModels;
 
 namespace AutoFlowMacro.UI.Views;
 
@@ -13,15 +13,6 @@ internal static class FrozenScreen
     public static BitmapSource Capture()
     {
         var capture = new GdiScreenCapture();
-        var png = capture.CapturePng(capture.VirtualScreen);
-        var image = new BitmapImage();
-        using var stream = new MemoryStream(png);
-        image.BeginInit();
-        // OnLoad decodes during EndInit, so the stream can be disposed on return.
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = stream;
-        image.EndInit();
-        image.Freeze();
-        return image;
+        return AboutViewModel.DecodePng(capture.CapturePng(capture.VirtualScreen));
     }
 }
