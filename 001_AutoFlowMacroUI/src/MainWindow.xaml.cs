@@ -185,7 +185,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             };
 
             // Recent submenu - dynamic provider, read on every menu build; the menu is
-            // rebuilt when a file is opened or saved.
+            // rebuilt when a file is opened or saved, and when the settings dialog closes.
             _tray.RecentProvider = () => _settings.RecentFiles ?? new List<string>();
             _tray.RecentRequested += async path =>
             {
@@ -1129,5 +1129,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 _shell.ActiveTab.StatusText = LocalizationService.Instance["SettingsSaved"];
             }
         }
+        // "Clear recent files" empties the list even when the dialog is cancelled.
+        _tray?.RebuildMenu();
     }
 }

@@ -1063,6 +1063,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _recorder = null;
             // The hook sees the Record button's mouse-up before WPF raises Click, so a recording
             // stopped from the toolbar ends with that click: it and the delay before it are left out.
+            // The button's click has activated the main window; a hotkey stop leaves it inactive.
             if (blocks.Count > 0 && blocks[^1] is MouseClickBlock { X: int x, Y: int y } && IsOnMainWindow(x, y))
             {
                 blocks.RemoveAt(blocks.Count - 1);
@@ -1087,10 +1088,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         StatusText = L["StatusRecording"];
     }
 
-    /// <summary>Whether a point in screen pixels lies on the app's own main window.</summary>
+    /// <summary>Whether a point in screen pixels lies on the app's own main window while it is the active window.</summary>
     private static bool IsOnMainWindow(int x, int y)
     {
-        if (Application.Current?.MainWindow is not { IsVisible: true } window) return false;
+        if (Application.Current?.MainWindow is not { IsVisible: true, IsActive: true } window) return false;
         var point = window.PointFromScreen(new Point(x, y));
         return point.X >= 0 && point.Y >= 0 && point.X < window.ActualWidth && point.Y < window.ActualHeight;
     }
