@@ -72,6 +72,29 @@ public sealed class LocalBridgeServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Without_a_token_a_page_elsewhere_is_refused()
+    {
+        using var open = new LocalBridgeService(() => new[] { Known }, () => string.Empty);
+        var port = FreePort();
+        open.Start(port);
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        var page = new HttpRequestMessage(HttpMethod.Get, "macros");
+        page.Headers.Add("Origin", "https://example.com");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(page)).StatusCode);
+        Assert.Equal($"[\"{Known}\"]", await http.GetStringAsync("macros"));
+    }
+
+    [Fact]
+    public async Task A_preflight_is_answered_without_the_token()
+    {
+        using var browser = new HttpClient();
+        var response = await browser.SendAsync(new HttpRequestMessage(HttpMethod.Options, $"http://127.0.0.1:{_port}/run"));
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.Contains("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+    }
+
+    [Fact]
     public async Task Macros_lists_the_recent_files()
     {
         Assert.Equal($"[\"{Known}\"]", await _http.GetStringAsync("macros"));

@@ -32,6 +32,8 @@ public sealed class LocalBridgeService : IDisposable
     private readonly Action<string /* base64 */>? _captureHandler; // upload image annotée depuis le viewer
     private readonly List<WebSocket> _wsClients = new();
     private readonly object _wsLock = new();
+    // Une WebSocket n'accepte qu'un envoi à la fois : le message d'accueil et les diffusions attendent leur tour.
+    private readonly SemaphoreSlim _wsSendLock = new(1, 1);
 
     public int Port { get; private set; }
     public bool IsRunning => _listener?.IsListening == true;
@@ -108,6 +110,14 @@ public sealed class LocalBridgeService : IDisposable
             // CORS — on autorise tout côté local (le viewer charge depuis file:// ou localhost).
             ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
             ctx.Response.AddHeader("Access-Control-Allow-Headers", "X-AutoFlowMacro-Token, Content-Type");
+            // Le preflight du navigateur ne porte ni token ni corps : on y répond ici.
+            if (string.Equals(ctx.Request.HttpMethod, "OPTIONS", StringComparison.OrdinalIgnoreCase))
+            {
+                ctx.Response.AddHeader("Access-Control-Allow-Methods", "GET, POST, DELETE");
+                ctx.Response.StatusCode = 204;
+                ctx.Response.Close();
+                return;
+            }
 
             var path = (ctx.Request.Url?.AbsolutePath ?? "/").TrimEnd('/').ToLowerInvariant();
             switch (path)
@@ -192,7 +202,9 @@ public sealed class LocalBridgeService : IDisposable
                     var favMethod = ctx.Request.HttpMethod.ToUpperInvariant();
                     if (favMethod == "GET")
                     {
-                        await WriteJsonAsync(ctx, _favorites.ToList()).ConfigureAwait(false);
+                        List<string> snapshot;
+                        lock (_favorites) { snapshot = _favorites.ToList(); }
+                        await WriteJsonAsync(ctx, snapshot).ConfigureAwait(false);
                         break;
                     }
                     if (favMethod == "POST" || favMethod == "DELETE")
@@ -222,10 +234,14 @@ public sealed class LocalBridgeService : IDisposable
                                 ctx.Response.Close();
                                 return;
                             }
-                            if (!_favorites.Any(p => string.Equals(p, favPath, StringComparison.OrdinalIgnoreCase)))
+                            // Les requêtes tournent sur le pool de threads : la liste partagée change sous verrou.
+                            lock (_favorites)
                             {
-                                _favorites.Add(favPath);
-                                _favoritesPersist?.Invoke();
+                                if (!_favorites.Any(p => string.Equals(p, favPath, StringComparison.OrdinalIgnoreCase)))
+                                {
+                                    _favorites.Add(favPath);
+                                    _favoritesPersist?.Invoke();
+                                }
                             }
                             ctx.Response.StatusCode = 200;
                             ctx.Response.Close();
@@ -235,12 +251,15 @@ public sealed class LocalBridgeService : IDisposable
                             // Retire toutes les occurrences du chemin dans la collection passée
                             // (cohérent avec _favorites.Add qui évite déjà le doublon — on fait la même
                             // chose en négatif au cas où une intégration externe aurait injecté un doublon).
-                            for (int i = _favorites.Count - 1; i >= 0; i--)
+                            lock (_favorites)
                             {
-                                if (string.Equals(_favorites[i], favPath, StringComparison.OrdinalIgnoreCase))
-                                    _favorites.RemoveAt(i);
+                                for (int i = _favorites.Count - 1; i >= 0; i--)
+                                {
+                                    if (string.Equals(_favorites[i], favPath, StringComparison.OrdinalIgnoreCase))
+                                        _favorites.RemoveAt(i);
+                                }
+                                _favoritesPersist?.Invoke();
                             }
-                            _favoritesPersist?.Invoke();
                             ctx.Response.StatusCode = 200;
                             ctx.Response.Close();
                         }
@@ -309,7 +328,9 @@ public sealed class LocalBridgeService : IDisposable
                     try
                     {
                         var hello = Encoding.UTF8.GetBytes("{\"type\":\"hello\"}");
-                        await ws.SendAsync(hello, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
+                        await _wsSendLock.WaitAsync().ConfigureAwait(false);
+                        try { await ws.SendAsync(hello, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
+                        finally { _wsSendLock.Release(); }
                     }
                     catch { }
                     // Maintien de la WS jusqu'à déconnexion, en lisant les commandes entrantes
@@ -379,7 +400,13 @@ public sealed class LocalBridgeService : IDisposable
     private bool IsAuthorized(HttpListenerContext ctx)
     {
         var expected = _tokenProvider();
-        if (string.IsNullOrEmpty(expected)) return true; // pas de token configuré => pas d'auth nécessaire (compatibilité)
+        // Pas de token configuré => pas d'auth nécessaire (compatibilité), mais seulement sans Origin ou
+        // depuis une page locale : une page web ailleurs ne peut ni lire ni commander le bridge.
+        if (string.IsNullOrEmpty(expected))
+        {
+            var origin = ctx.Request.Headers["Origin"];
+            return origin is null || (Uri.TryCreate(origin, UriKind.Absolute, out var page) && page.IsLoopback);
+        }
         var provided = ctx.Request.Headers["X-AutoFlowMacro-Token"] ?? ctx.Request.QueryString["token"];
         return string.Equals(provided, expected, StringComparison.Ordinal);
     }
@@ -401,7 +428,9 @@ public sealed class LocalBridgeService : IDisposable
             }
             try
             {
-                await ws.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
+                await _wsSendLock.WaitAsync().ConfigureAwait(false);
+                try { await ws.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
+                finally { _wsSendLock.Release(); }
             }
             catch
             {
