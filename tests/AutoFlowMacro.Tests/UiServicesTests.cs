@@ -132,6 +132,14 @@ public class UpdateCheckServiceTests
     }
 
     [Fact]
+    public async Task A_link_that_is_not_https_is_dropped()
+    {
+        var result = await CheckAgainst("{\"version\":\"99.0.0\",\"url\":\"file:///C:/Tools/setup.exe\"}");
+        Assert.True(result.HasUpdate);
+        Assert.Equal(string.Empty, result.DownloadUrl);
+    }
+
+    [Fact]
     public async Task The_same_version_is_up_to_date()
     {
         var v = typeof(UpdateCheckService).Assembly.GetName().Version!;

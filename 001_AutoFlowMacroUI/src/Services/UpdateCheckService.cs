@@ -53,6 +53,12 @@ public static class UpdateCheckService
         {
             downloadUrl = hurlEl.GetString() ?? string.Empty;
         }
+        // Only an https link is kept: the About dialog hands it to the shell, which would launch a
+        // local file or program as readily as it opens a web page.
+        if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var link) || link.Scheme != Uri.UriSchemeHttps)
+        {
+            downloadUrl = string.Empty;
+        }
 
         // A missing or blank version yields HasUpdate false instead of throwing, so callers can
         // always show Message.
