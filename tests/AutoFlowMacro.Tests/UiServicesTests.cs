@@ -52,6 +52,8 @@ public class AppDataStoreTests
     static AppDataStoreTests()
     {
         var root = Path.Combine(Path.GetTempPath(), "afm-tests-" + Guid.NewGuid().ToString("N"));
+        // GetFolderPath answers "" for a folder that does not exist yet.
+        Directory.CreateDirectory(root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
     }
 
@@ -70,6 +72,19 @@ public class AppDataStoreTests
             (loaded.Id, loaded.Name, loaded.MacroPath, loaded.Recurrence, loaded.Hour, loaded.LastResult));
         Assert.Equal(task.WeeklyDays, loaded.WeeklyDays);
         Assert.Contains("\"Weekly\"", File.ReadAllText(ScheduleStore.SchedulesPath));
+    }
+
+    [Fact]
+    public void An_unreadable_schedules_file_is_kept_before_the_next_save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ScheduleStore.SchedulesPath)!);
+        const string stored = "[{\"Name\":\"n\",\"Recurrence\":\"Hourly\"}]";
+        File.WriteAllText(ScheduleStore.SchedulesPath, stored);
+
+        Assert.Empty(ScheduleStore.Load());
+        ScheduleStore.Save(new[] { new ScheduledTask() });
+        ScheduleStore.Save(new[] { new ScheduledTask() });
+        Assert.Equal(stored, File.ReadAllText(ScheduleStore.SchedulesPath + ".bak"));
     }
 
     [Fact]

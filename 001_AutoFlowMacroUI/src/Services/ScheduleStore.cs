@@ -82,6 +82,9 @@ public static class ScheduleStore
         Converters = { new JsonStringEnumConverter() },
     };
 
+    /// <summary>Set when the file is there but did not load, so the next Save keeps a copy of it first.</summary>
+    private static bool _unreadable;
+
     public static string SchedulesPath => Path.Combine(
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AutoFlowMacro"), "schedules.json");
 
@@ -89,18 +92,20 @@ public static class ScheduleStore
     {
         try
         {
+            _unreadable = false;
             if (!File.Exists(SchedulesPath))
             {
                 return new List<ScheduledTask>();
             }
             var json = File.ReadAllText(SchedulesPath);
             // A file holding JSON null also yields an empty list. After any load failure, the next
-            // Save replaces the unreadable file with the in-memory list.
+            // Save copies the unreadable file to schedules.json.bak before replacing it.
             return JsonSerializer.Deserialize<List<ScheduledTask>>(json, Options) ?? new List<ScheduledTask>();
         }
         catch
         {
             // A malformed schedules file should never keep the app from starting.
+            _unreadable = true;
             return new List<ScheduledTask>();
         }
     }
@@ -114,6 +119,12 @@ public static class ScheduleStore
             {
                 Directory.CreateDirectory(directory);
             }
+            // While the copy fails (the file still locked), the file is not replaced either.
+            if (_unreadable && File.Exists(SchedulesPath))
+            {
+                File.Copy(SchedulesPath, SchedulesPath + ".bak", overwrite: true);
+            }
+            _unreadable = false;
             // Rewrites the whole file each time. A failed write is silently lost, and the previous
             // contents may remain.
             File.WriteAllText(SchedulesPath, JsonSerializer.Serialize(tasks.ToList(), Options));
