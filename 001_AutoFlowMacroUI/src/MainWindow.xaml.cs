@@ -25,6 +25,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private readonly List<int> _hotkeyIds = new();
     private TrayIconService? _tray;
     private LocalBridgeService? _bridge;
+    /// <summary>The bridge's last headless run; while it runs, no other run is started.</summary>
+    private Task? _headlessRun;
     private List<ScheduledTask> _schedules = ScheduleStore.Load();
     private SchedulerService? _scheduler;
 
@@ -179,7 +181,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     ShowAndActivateWindow();
                     if (File.Exists(path))
                     {
-                        await _shell.OpenInNewTabAsync(path);
+                        // The dispatcher hands this task back unawaited, so a failed load is shown here.
+                        try
+                        {
+                            await _shell.OpenInNewTabAsync(path);
+                        }
+                        catch (Exception ex)
+                        {
+                            System.Windows.MessageBox.Show(ex.Message, "AutoFlowMacro", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                        }
                     }
                 });
             };
@@ -194,7 +204,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     ShowAndActivateWindow();
                     if (File.Exists(path))
                     {
-                        await _shell.OpenInNewTabAsync(path);
+                        // The dispatcher hands this task back unawaited, so a failed load is shown here.
+                        try
+                        {
+                            await _shell.OpenInNewTabAsync(path);
+                        }
+                        catch (Exception ex)
+                        {
+                            System.Windows.MessageBox.Show(ex.Message, "AutoFlowMacro", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                        }
                     }
                 });
             };
@@ -940,7 +958,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             {
                 // 409 means busy, 403 means the user declined, and 200 means the run has started,
                 // not that it finished.
-                if (_shell.IsAnyPlaying || _shell.IsAnyRecording)
+                if (_shell.IsAnyPlaying || _shell.IsAnyRecording || _headlessRun is { IsCompleted: false })
                 {
                     return 409;
                 }
@@ -958,7 +976,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 {
                     // The run is fired without awaiting, so the HTTP reply returns as soon as the
                     // run starts. Both run methods catch their own exceptions.
-                    _ = RunHeadlessAsync(path);
+                    _headlessRun = RunHeadlessAsync(path);
                 }
                 else
                 {
@@ -985,8 +1003,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 tab.PlayCommand.Execute(null);
             }
         }
-        catch
+        catch (Exception ex)
         {
+            System.Windows.MessageBox.Show(ex.Message, "AutoFlowMacro", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
 
@@ -1060,7 +1079,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             PersistAuto();
             return;
         }
-        if (_shell.IsAnyPlaying || _shell.IsAnyRecording)
+        if (_shell.IsAnyPlaying || _shell.IsAnyRecording || _headlessRun is { IsCompleted: false })
         {
             task.LastResult = loc["SchedulerResultBusy"];
             PersistAuto();

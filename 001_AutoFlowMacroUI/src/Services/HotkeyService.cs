@@ -24,8 +24,8 @@ public sealed class HotkeyService : IDisposable
         _window = window;
 
         // Before SourceInitialized the window has no HWND to hook, so attaching waits until then,
-        // and Register throws until it has run.
-        if (window.IsLoaded)
+        // and Register throws until it has run. A window that already has its HWND is hooked now.
+        if (new WindowInteropHelper(window).Handle != IntPtr.Zero)
         {
             Attach();
         }

@@ -168,7 +168,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
             if (ReferenceEquals(target, ActiveTab) && target.Blocks.Count == 0 && !target.IsDirty
                 && Tabs.Count > 1)
             {
-                Tabs.Remove(target);
+                RemoveTab(target);
             }
             throw;
         }

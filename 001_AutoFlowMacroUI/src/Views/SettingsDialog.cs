@@ -325,6 +325,8 @@ public partial class SettingsDialog : Wpf.Ui.Controls.FluentWindow
         _draft.BridgePort = (int)Math.Clamp(BridgePortBox.Value ?? 6789, 1024, 65535);
         _draft.UpdateCheckUrl = UpdateCheckUrlBox.Text?.Trim() ?? string.Empty;
         _draft.PersistVariablesAcrossRuns = PersistVariablesCheckBox.IsChecked == true;
+        if (LanguageCombo.SelectedItem is ComboBoxItem cbi)
+            _draft.Language = (string)cbi.Tag!;
     }
 
     private void ApplyDraftToControls()
