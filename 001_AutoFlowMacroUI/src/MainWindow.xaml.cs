@@ -146,7 +146,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             _tray.StopRequested += () =>
                 Dispatcher.BeginInvoke(() =>
                 {
-            var t = _shell.ActiveTab;
+                    var t = _shell.ActiveTab;
                     if (t is not null && t.IsPlaying)
                     {
                         t.StopCommand.Execute(null);
@@ -403,7 +403,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // shows twice and moves to the front instead.
         recent.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         recent.Insert(0, path);
-        while (recent.Count > 10) recent.RemoveAt(recent.Count - 1);
+        while (recent.Count > AppSettings.MaxRecentFiles) recent.RemoveAt(recent.Count - 1);
         SettingsStore.Save(_settings);
         _tray?.RebuildMenu();
     }
@@ -451,8 +451,6 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         {
             foreach (var t in templates)
             {
-                // The path is copied to a local before the click lambda uses it.
-                var path = t.Path;
                 var item = new System.Windows.Controls.MenuItem { Header = t.Name };
                 item.Click += async (_, _) =>
                 {
@@ -460,7 +458,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     if (tab is null) return;
                     try
                     {
-                        await tab.InsertTemplateAsync(path);
+                        await tab.InsertTemplateAsync(t.Path);
                     }
                     catch
                     {

@@ -100,16 +100,13 @@ public sealed class TrayIconService : IDisposable
             var favMenu = new Forms.ToolStripMenuItem(L("TrayFavorites"));
             foreach (string path in favorites)
             {
-                // Each loop iteration gets its own copy for the click handler, so every item
-                // reports the path it was built from.
-                string captured = path;
                 // The label shows only the file name; the full path goes in the tooltip so two
                 // favorites with the same name in different folders can still be told apart.
                 var item = new Forms.ToolStripMenuItem(System.IO.Path.GetFileNameWithoutExtension(path))
                 {
                     ToolTipText = path,
                 };
-                item.Click += (_, _) => FavoriteRequested?.Invoke(captured);
+                item.Click += (_, _) => FavoriteRequested?.Invoke(path);
                 favMenu.DropDownItems.Add(item);
             }
             menu.Items.Add(favMenu);
@@ -121,14 +118,13 @@ public sealed class TrayIconService : IDisposable
             var recentMenu = new Forms.ToolStripMenuItem(L("TrayRecent"));
             // The submenu holds at most ten recent entries however many the provider returns;
             // favorites have no such cap.
-            foreach (string path in recent.Take(10))
+            foreach (string path in recent.Take(AppSettings.MaxRecentFiles))
             {
-                string captured = path;
                 var item = new Forms.ToolStripMenuItem(System.IO.Path.GetFileNameWithoutExtension(path))
                 {
                     ToolTipText = path,
                 };
-                item.Click += (_, _) => RecentRequested?.Invoke(captured);
+                item.Click += (_, _) => RecentRequested?.Invoke(path);
                 recentMenu.DropDownItems.Add(item);
             }
             menu.Items.Add(recentMenu);

@@ -14,11 +14,11 @@ namespace AutoFlowMacro.UI.ViewModels;
 
 public partial class AboutViewModel : ObservableObject
 {
-    public string AppName => "AutoFlowMacro";
+    public string AppName => DonationInfo.AppName;
 
     public string Tagline =>
         LocalizationService.Instance["Tagline"]
-        ?? "스마트 매크로 & 레코더 — 무료 / Free";
+        ?? DonationInfo.Tagline;
 
     public string Version => GetVersion();
 

@@ -51,11 +51,9 @@ public partial class MacroQueueDialog : FluentWindow
         {
             foreach (var path in recent)
             {
-                // Copies the loop variable so each menu item's click handler adds its own path.
-                var p = path;
-                var item = new MenuItem { Header = p };
+                var item = new MenuItem { Header = path };
                 // Duplicates are allowed; the same path can be queued and run more than once.
-                item.Click += (_, _) => Queue.Add(p);
+                item.Click += (_, _) => Queue.Add(path);
                 menu.Items.Add(item);
             }
         }

@@ -30,7 +30,7 @@ public partial class SchedulerDialog : FluentWindow
         foreach (var t in ScheduleStore.Load()) Tasks.Add(t);
         TaskList.ItemsSource = Tasks;
 
-        RecurrenceCombo.SelectedIndex = 1; // default: Every day
+        RecurrenceCombo.SelectedIndex = (int)ScheduleRecurrence.Daily;
         UpdateRecurrenceVisibility();
     }
 
@@ -134,7 +134,7 @@ public partial class SchedulerDialog : FluentWindow
             .ToList();
         target.OnceDateTime = recurrence == ScheduleRecurrence.Once
             ? (OnceDatePicker.SelectedDate ?? System.DateTime.Today).Date.Add(new System.TimeSpan(hour, minute, second))
-            : (System.DateTime?)null;
+            : null;
         return true;
     }
 
