@@ -1,10 +1,10 @@
 namespace AutoFlowMacro.UI;
 
 /// <summary>
-/// 후원(Ko-fi / Bitcoin) 관련 메타 — 정보 표시 용도.
+/// Donation (Ko-fi / Bitcoin) details, for display only.
 ///
-/// ⚠️ 거래소/지갑 API 연결 코드는 작성하지 말 것 (보안/자산 리스크).
-/// 후원은 단순 외부 링크(open_url) + QR 이미지 + 정보 표시만 한다.
+/// No exchange or wallet API is called (a security and funds risk): donating is a plain external
+/// link, a QR image and the details shown.
 /// </summary>
 public static class DonationInfo
 {

@@ -4,8 +4,8 @@ using System.Windows.Threading;
 namespace AutoFlowMacro.UI.Services;
 
 /// <summary>
-/// Clipboard del sistema vía despachador de WPF (<see cref="Clipboard"/> es STA;
-/// se puede llamar desde un worker) → <see cref="Core.IClipboardService"/>.
+/// The system clipboard through the WPF dispatcher (<see cref="Clipboard"/> is STA;
+/// callable from a worker) → <see cref="Core.IClipboardService"/>.
 /// </summary>
 public sealed class ClipboardService : Core.IClipboardService
 {

@@ -7,16 +7,16 @@ using System.IO;
 namespace AutoFlowMacro.UI.Services;
 
 /// <summary>
-/// Service HTTP local pour exposer la liste des macros récemment chargées en GUI.
-/// Endpoints :
-/// - GET /ping (ou /) -> nom de l'application et version
-/// - GET /macros -> tableau JSON des fichiers (du plus récent au plus ancien)
-/// - GET /favorites -> tableau JSON des favoris (sans dedup avec recents)
-/// - POST /favorites {"path":"..."} -> ajoute
-/// - DELETE /favorites {"path":"..."} -> retire
-/// - POST /run {"path":"..."} -> charge et exécute la macro (mode headless sans UI)
-/// - POST /capture -> transmet l'image annotée envoyée par le viewer
-/// - WebSocket /ws -> push temps réel JSON et réception des commandes { "cmd": ... }
+/// Local HTTP service that exposes the list of macros recently loaded in the GUI.
+/// Endpoints:
+/// - GET /ping (or /) -> the application's name and version
+/// - GET /macros -> JSON array of the files (newest to oldest)
+/// - GET /favorites -> JSON array of the favorites (not deduplicated against the recent files)
+/// - POST /favorites {"path":"..."} -> adds
+/// - DELETE /favorites {"path":"..."} -> removes
+/// - POST /run {"path":"..."} -> loads and runs the macro (headless mode without UI)
+/// - POST /capture -> hands on the body the viewer sends
+/// - WebSocket /ws -> real-time JSON push, and incoming commands { "cmd": ... }
 /// </summary>
 public sealed class LocalBridgeService : IDisposable
 {
@@ -28,11 +28,11 @@ public sealed class LocalBridgeService : IDisposable
     private readonly Func<string /* path */, bool /* headless */, Task<int>>? _runHandler;
     private readonly IList<string>? _favorites;
     private readonly Action? _favoritesPersist;
-    private readonly Action<string /* cmd */>? _commandHandler; // commandes WS entrantes (start/stop)
-    private readonly Action<string /* base64 */>? _captureHandler; // upload image annotée depuis le viewer
+    private readonly Action<string /* cmd */>? _commandHandler; // incoming WebSocket commands
+    private readonly Action<string /* body */>? _captureHandler; // what the viewer posts to /capture
     private readonly List<WebSocket> _wsClients = new();
     private readonly object _wsLock = new();
-    // Une WebSocket n'accepte qu'un envoi à la fois : le message d'accueil et les diffusions attendent leur tour.
+    // A WebSocket takes one send at a time: the welcome message and the broadcasts wait their turn.
     private readonly SemaphoreSlim _wsSendLock = new(1, 1);
 
     public int Port { get; private set; }
@@ -107,10 +107,10 @@ public sealed class LocalBridgeService : IDisposable
     {
         try
         {
-            // CORS — on autorise tout côté local (le viewer charge depuis file:// ou localhost).
+            // CORS: everything is allowed locally (the viewer loads from file:// or localhost).
             ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
             ctx.Response.AddHeader("Access-Control-Allow-Headers", "X-AutoFlowMacro-Token, Content-Type");
-            // Le preflight du navigateur ne porte ni token ni corps : on y répond ici.
+            // The browser's preflight carries neither token nor body: it is answered here.
             if (string.Equals(ctx.Request.HttpMethod, "OPTIONS", StringComparison.OrdinalIgnoreCase))
             {
                 ctx.Response.AddHeader("Access-Control-Allow-Methods", "GET, POST, DELETE");
@@ -171,7 +171,7 @@ public sealed class LocalBridgeService : IDisposable
                             ctx.Response.Close();
                             return;
                         }
-                        // Sécurité : on ne lance que les chemins dans recents OU les favoris
+                        // Security: only paths among the recent files OR the favorites are run
                         var allowed = _recentProvider().Any(p => string.Equals(p, requestedPath, StringComparison.OrdinalIgnoreCase))
                                       || (_favorites?.Any(p => string.Equals(p, requestedPath, StringComparison.OrdinalIgnoreCase)) == true);
                         if (!allowed)
@@ -226,7 +226,7 @@ public sealed class LocalBridgeService : IDisposable
                         }
                         if (favMethod == "POST")
                         {
-                            // Sécurité : seules les paths déjà connus en recents/cache peuvent être mis en favoris
+                            // Security: only paths already known among the recent files can be made favorites
                             var known = _recentProvider().Any(p => string.Equals(p, favPath, StringComparison.OrdinalIgnoreCase));
                             if (!known)
                             {
@@ -234,7 +234,7 @@ public sealed class LocalBridgeService : IDisposable
                                 ctx.Response.Close();
                                 return;
                             }
-                            // Les requêtes tournent sur le pool de threads : la liste partagée change sous verrou.
+                            // Requests run on the thread pool: the shared list changes under a lock.
                             lock (_favorites)
                             {
                                 if (!_favorites.Any(p => string.Equals(p, favPath, StringComparison.OrdinalIgnoreCase)))
@@ -248,9 +248,9 @@ public sealed class LocalBridgeService : IDisposable
                         }
                         else // DELETE
                         {
-                            // Retire toutes les occurrences du chemin dans la collection passée
-                            // (cohérent avec _favorites.Add qui évite déjà le doublon — on fait la même
-                            // chose en négatif au cas où une intégration externe aurait injecté un doublon).
+                            // Removes every occurrence of the path from the list passed in
+                            // (consistent with _favorites.Add, which already avoids duplicates; the same
+                            // is done in reverse in case an outside integration injected a duplicate).
                             lock (_favorites)
                             {
                                 for (int i = _favorites.Count - 1; i >= 0; i--)
@@ -270,7 +270,7 @@ public sealed class LocalBridgeService : IDisposable
                     break;
 
                 case "/capture":
-                    // Le viewer upload l'image annotée en POST { b64: "<base64>" }
+                    // The viewer POSTs its capture; the body is handed on as it is.
                     if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
                     {
                         ctx.Response.StatusCode = 405;
@@ -324,7 +324,7 @@ public sealed class LocalBridgeService : IDisposable
                     }
                     var ws = wsCtx.WebSocket;
                     lock (_wsLock) { _wsClients.Add(ws); }
-                    // Message d'accueil
+                    // Welcome message
                     try
                     {
                         var hello = Encoding.UTF8.GetBytes("{\"type\":\"hello\"}");
@@ -333,8 +333,8 @@ public sealed class LocalBridgeService : IDisposable
                         finally { _wsSendLock.Release(); }
                     }
                     catch { }
-                    // Maintien de la WS jusqu'à déconnexion, en lisant les commandes entrantes
-                    // (viewer web → app : { "cmd": "start" | "stop" }).
+                    // Keeps the WebSocket open until it disconnects, reading the incoming commands
+                    // (web viewer → app: { "cmd": ... }).
                     var recvBuf = new byte[2048];
                     Exception? wsLoopFault = null;
                     try
@@ -380,7 +380,7 @@ public sealed class LocalBridgeService : IDisposable
 
                 case "/ping":
                 case "":
-                    // Sonde de disponibilité : nom de l'application et version de l'assembly
+                    // Availability probe: the application's name and the assembly version
                     var version = typeof(LocalBridgeService).Assembly.GetName().Version;
                     await WriteJsonAsync(ctx, new { app = "AutoFlowMacro", version = $"{version?.Major}.{version?.Minor}.{version?.Build}" }).ConfigureAwait(false);
                     break;
@@ -400,8 +400,8 @@ public sealed class LocalBridgeService : IDisposable
     private bool IsAuthorized(HttpListenerContext ctx)
     {
         var expected = _tokenProvider();
-        // Pas de token configuré => pas d'auth nécessaire (compatibilité), mais seulement sans Origin ou
-        // depuis une page locale : une page web ailleurs ne peut ni lire ni commander le bridge.
+        // No token configured => no auth needed (compatibility), but only without an Origin or from
+        // a local page: a web page elsewhere can neither read nor command the bridge.
         if (string.IsNullOrEmpty(expected))
         {
             var origin = ctx.Request.Headers["Origin"];
@@ -411,7 +411,7 @@ public sealed class LocalBridgeService : IDisposable
         return string.Equals(provided, expected, StringComparison.Ordinal);
     }
 
-    /// <summary>Diffuse un payload JSON à tous les viewers connectés en WebSocket.</summary>
+    /// <summary>Broadcasts a JSON payload to every viewer connected over WebSocket.</summary>
     public async Task BroadcastAsync(object payload)
     {
         var json = JsonSerializer.Serialize(payload);

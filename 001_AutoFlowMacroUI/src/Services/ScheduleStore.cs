@@ -50,7 +50,7 @@ public sealed class ScheduledTask
     [JsonIgnore] public string TimeOfDay => $"{Hour:D2}:{Minute:D2}:{Second:D2}";
     [JsonIgnore] public string MacroName => string.IsNullOrEmpty(MacroPath) ? string.Empty : Path.GetFileName(MacroPath);
 
-    /// <summary>The grid's combined "언제" column — its own label, so multi-day <see cref="Core.Scheduling.ScheduleRecurrence.Weekly"/> recurrence can show several days.</summary>
+    /// <summary>The grid's combined "When" column — its own label, so multi-day <see cref="Core.Scheduling.ScheduleRecurrence.Weekly"/> recurrence can show several days.</summary>
     [JsonIgnore]
     public string WhenText => Recurrence switch
     {
@@ -61,7 +61,7 @@ public sealed class ScheduledTask
         _ => TimeOfDay,
     };
 
-    /// <summary>Display-only computed column ("다음 실행") — recomputed on demand, never stored.</summary>
+    /// <summary>Display-only computed column ("Next run") — recomputed on demand, never stored.</summary>
     [JsonIgnore]
     public string NextRunText =>
         Enabled && !string.IsNullOrWhiteSpace(MacroPath)

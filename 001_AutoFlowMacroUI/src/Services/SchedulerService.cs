@@ -54,7 +54,7 @@ public sealed class SchedulerService : IDisposable
         }
     }
 
-    /// <summary>Display-only accessor for the grid's "다음 실행" column.</summary>
+    /// <summary>Display-only accessor for the grid's "Next run" column.</summary>
     public DateTime? PeekNext(ScheduledTask task) => _next.TryGetValue(task.Id, out var value) ? value : NextFor(task, DateTime.Now);
 
     private static DateTime? NextFor(ScheduledTask t, DateTime now)

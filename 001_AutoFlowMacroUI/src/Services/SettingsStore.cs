@@ -6,17 +6,17 @@ using System.Windows.Input;
 namespace AutoFlowMacro.UI.Services;
 
 /// <summary>
-/// Hotkey global: tecla (WPF <see cref="Key"/>) + modificadores bit-flag. Serializable
-/// como parte de <see cref="AppSettings"/>; <see cref="Display"/> es la etiqueta que el
-/// editor muestra con la tecla en su forma <c>.ToString()</c>.
+/// Global hotkey: key (WPF <see cref="Key"/>) + bit-flag modifiers. Serializable
+/// as part of <see cref="AppSettings"/>; <see cref="Display"/> is the label the
+/// editor shows, with the key in its <c>.ToString()</c> form.
 /// </summary>
 public sealed class HotkeyConfig
 {
-    /// <summary>Tecla. <c>Key.None</c> = hotkey desactivado.</summary>
+    /// <summary>The key. <c>Key.None</c> = hotkey turned off.</summary>
     public Key Key { get; set; } = Key.None;
     public HotkeyModifiers Modifiers { get; set; } = HotkeyModifiers.None;
 
-    /// <summary>Texto localizado de "ninguno" si <see cref="Key"/> es <c>Key.None</c>.</summary>
+    /// <summary>The localized text for "none" if <see cref="Key"/> is <c>Key.None</c>.</summary>
     [JsonIgnore]
     public string Display
     {
@@ -38,50 +38,50 @@ public sealed class HotkeyConfig
 }
 
 /// <summary>
-/// Settings de la aplicación, persistidos en
-/// <c>%APPDATA%\AutoFlowMacro\settings.json</c>. Settings desconocidos se ignoran al
-/// cargar (leniencia estándar de <see cref="JsonSerializer"/>): añadir claves aquí es
-/// compatible hacia delante.
+/// The application's settings, persisted in
+/// <c>%APPDATA%\AutoFlowMacro\settings.json</c>. Unknown settings are ignored on
+/// load (the standard leniency of <see cref="JsonSerializer"/>): adding keys here is
+/// forward compatible.
 /// </summary>
 public sealed class AppSettings
 {
-    /// <summary>Tope de entradas en <see cref="RecentFiles"/>.</summary>
+    /// <summary>Cap on the entries in <see cref="RecentFiles"/>.</summary>
     public const int MaxRecentFiles = 10;
 
     // ---------- Boot ----------
 
-    /// <summary>Código de idioma fijado por el usuario; "" = deteccion automatica.</summary>
+    /// <summary>Language code set by the user; "" = automatic detection.</summary>
     public string Language { get; set; } = string.Empty;
 
-    /// <summary>Default de "Capturar movimientos del ratón" para el macro nuevo.</summary>
+    /// <summary>Default of "Record mouse moves" for a new macro.</summary>
     public bool RecordMouseMovesDefault { get; set; }
 
-    /// <summary>Conservar las variables entre ejecuciones.</summary>
+    /// <summary>Keep the variables between runs.</summary>
     public bool PersistVariablesAcrossRuns { get; set; }
 
     // ---------- Hotkeys ----------
 
-    /// <summary><see cref="HotkeyConfig"/> del toggle de grabación. Default F9.</summary>
+    /// <summary><see cref="HotkeyConfig"/> of the record toggle. Default F9.</summary>
     public HotkeyConfig RecordToggle { get; set; } = new() { Key = Key.F9, Modifiers = HotkeyModifiers.None };
 
-    /// <summary><see cref="HotkeyConfig"/> del toggle de reproducción. Default F10.</summary>
+    /// <summary><see cref="HotkeyConfig"/> of the play toggle. Default F10.</summary>
     public HotkeyConfig PlayToggle { get; set; } = new() { Key = Key.F10, Modifiers = HotkeyModifiers.None };
 
     public double DefaultSpeedMultiplier { get; set; } = 1.0;
 
-    // ---------- Archivos ----------
+    // ---------- Files ----------
 
-    /// <summary>Paths absolutos MRU; tope en <see cref="MaxRecentFiles"/>.</summary>
+    /// <summary>Absolute MRU paths; capped at <see cref="MaxRecentFiles"/>.</summary>
     public List<string> RecentFiles { get; set; } = new();
 
     public bool AutoSaveEnabled { get; set; } = true;
 
-    // ---------- Ventana ----------
+    // ---------- Window ----------
 
     public double? WindowLeft { get; set; }
     public double? WindowTop { get; set; }
 
-    /// <summary>Tamaño de la ventana; null si no se ha guardado.</summary>
+    /// <summary>The window's size; null if not saved yet.</summary>
     public double? WindowWidth { get; set; }
     public double? WindowHeight { get; set; }
 
@@ -90,46 +90,46 @@ public sealed class AppSettings
     public bool TrayIconEnabled { get; set; }
     public bool CloseToTray { get; set; }
 
-    // ---------- Paneles laterales ----------
+    // ---------- Side panels ----------
 
     public double? PaletteWidth { get; set; }
     public double? InspectorWidth { get; set; }
 
-    // ---------- Tema ----------
+    // ---------- Theme ----------
 
     public int ThemePreference { get; set; }
 
-    // ---------- Bridge (API embebida) ----------
+    // ---------- Bridge (embedded API) ----------
 
     public bool BridgeEnabled { get; set; }
 
-    /// <summary>Puerto y token del bridge.</summary>
+    /// <summary>The bridge's port and token.</summary>
     public int BridgePort { get; set; } = 6789;
     public string BridgeToken { get; set; } = string.Empty;
 
-    /// <summary>Favoritos del bridge.</summary>
+    /// <summary>The bridge's favorites.</summary>
     public List<string> BridgeFavorites { get; set; } = new();
 
     // ---------- Update check ----------
 
-    /// <summary>Origen del chequeo de actualizaciones.</summary>
+    /// <summary>Source of the update check.</summary>
     public string UpdateCheckUrl { get; set; } = string.Empty;
 
-    // ---------- Sesión ----------
+    // ---------- Session ----------
 
     public bool RestoreLastSession { get; set; } = true;
 
-    /// <summary>Paths de los archivos abiertos en la sesión anterior.</summary>
+    /// <summary>Paths of the files open in the previous session.</summary>
     public List<string> OpenTabPaths { get; set; } = new();
 
-    /// <summary>Índice en <see cref="OpenTabPaths"/> de la pestaña que estaba activa; -1 = ninguna.</summary>
+    /// <summary>Index in <see cref="OpenTabPaths"/> of the tab that was active; -1 = none.</summary>
     public int ActiveTabIndex { get; set; } = -1;
 
-    /// <summary>Zoom del timeline. 1.0 = 100%.</summary>
+    /// <summary>The timeline's zoom. 1.0 = 100%.</summary>
     public double TimelineZoom { get; set; } = 1.0;
 }
 
-/// <summary>Carga y guarda <see cref="AppSettings"/> en disco.</summary>
+/// <summary>Loads and saves <see cref="AppSettings"/> on disk.</summary>
 public static class SettingsStore
 {
     public static string SettingsPath =>
@@ -146,7 +146,7 @@ public static class SettingsStore
         }
         catch
         {
-            return new AppSettings(); // settings corrompidos → defaults, no romper el arranque
+            return new AppSettings(); // corrupt settings → defaults, never break the start
         }
     }
 
@@ -160,12 +160,12 @@ public static class SettingsStore
         }
         catch
         {
-            // Fallo de disco no debe romper la sesión.
+            // A disk failure must not break the session.
         }
     }
 
-    // Enums (Key/HotkeyModifiers) se serializan como STRING (Key.F9 = 98 ≠ VK_F9 = 0x78;
-    // guardarlos como int los confundiría con códigos virtuales).
+    // Enums (Key/HotkeyModifiers) are serialized as STRINGS (Key.F9 = 98 ≠ VK_F9 = 0x78;
+    // storing them as ints would confuse them with virtual-key codes).
     private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,

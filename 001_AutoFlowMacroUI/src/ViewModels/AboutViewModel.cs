@@ -146,7 +146,7 @@ public partial class AboutViewModel : ObservableObject
         return v is null ? "v0" : $"v{v.Major}.{v.Minor}.{v.Build}";
     }
 
-    /// <summary>빌드 타임스탬프 + .NET 버전.</summary>
+    /// <summary>Build timestamp + .NET version.</summary>
     private static string GetBuildInfo()
     {
         try

@@ -11,8 +11,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace AutoFlowMacro.UI.ViewModels;
 
 /// <summary>
-/// Cluster de pestañas de macro — la raíz de datos de la ventana de pestañas.
-/// Posee las pestañas abiertas, la activa, y el HookHost compartido.
+/// The cluster of macro tabs — the data root of the tabbed window.
+/// Owns the open tabs, the active one, and the shared HookHost.
 /// </summary>
 public partial class ShellViewModel : ObservableObject, IDisposable
 {
@@ -27,22 +27,22 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private MainViewModel? _activeTab;
 
-    /// <summary>true si alguna pestaña ejecuta.</summary>
+    /// <summary>true if any tab is playing.</summary>
     public bool IsAnyPlaying => Tabs.Any(t => t.IsPlaying);
 
-    /// <summary>true si alguna pestaña graba.</summary>
+    /// <summary>true if any tab is recording.</summary>
     public bool IsAnyRecording => Tabs.Any(t => t.IsRecording);
 
-    /// <summary>true si alguna pestaña tiene cambios sin guardar; el cierre del shell recorre todas.</summary>
+    /// <summary>true if any tab has unsaved changes; closing the shell goes through them all.</summary>
     public bool IsAnyDirty => Tabs.Any(t => t.IsDirty);
 
-    /// <summary>Reenvía el aviso de archivo abierto/guardado de cualquier pestaña.</summary>
+    /// <summary>Passes on any tab's notice of a file opened or saved.</summary>
     public event Action<string>? FileOpenedOrSaved;
 
-    /// <summary>Reenvía el bloque que una pestaña empieza a ejecutar.</summary>
+    /// <summary>Passes on the block a tab starts to run.</summary>
     public event Action<MacroBlockViewModel>? ExecutingBlockStarted;
 
-    /// <summary>Reenvía el fin de una reproducción (mensaje, si fue error).</summary>
+    /// <summary>Passes on the end of a playback (message, whether it failed).</summary>
     public event Action<string, bool>? PlaybackEnded;
 
     public ShellViewModel(
@@ -113,7 +113,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 
     private void OnTabPlaybackEnded(string msg, bool isError) => PlaybackEnded?.Invoke(msg, isError);
 
-    // ---------- gestión de pestañas ----------
+    // ---------- tab management ----------
 
     [RelayCommand]
     private void NewTab() => AddNewTab();
@@ -135,7 +135,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Aplica settings a todas las pestañas y al zoom del timeline.</summary>
+    /// <summary>Applies settings to every tab and to the timeline's zoom.</summary>
     public void ApplySettingsToAll(AppSettings settings)
     {
         foreach (var tab in Tabs)
@@ -152,7 +152,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         return tab;
     }
 
-    /// <summary>Abre un archivo en una pestaña nueva; reutiliza la activa si está vacía y sin cambios.</summary>
+    /// <summary>Opens a file in a new tab; reuses the active one if it is empty and unchanged.</summary>
     public async Task OpenInNewTabAsync(string path)
     {
         MainViewModel target = ActiveTab is { Blocks.Count: 0, IsDirty: false }
@@ -164,7 +164,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         }
         catch
         {
-            // Pestaña vacía que quedó de este intento fallido → se retira si no es la única.
+            // An empty tab left by this failed attempt → removed if it is not the only one.
             if (ReferenceEquals(target, ActiveTab) && target.Blocks.Count == 0 && !target.IsDirty
                 && Tabs.Count > 1)
             {
@@ -204,8 +204,8 @@ public partial class ShellViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Cierre de la ventana con varias pestañas sucias: una confirmación por cada una
-    /// (activándola primero para que el diálogo nombre el archivo correcto).
+    /// Closing the window with several dirty tabs: one confirmation for each
+    /// (activating it first so the dialog names the right file).
     /// </summary>
     public async Task<bool> ConfirmCloseAllAsync()
     {
@@ -241,7 +241,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         return true;
     }
 
-    // ---------- atajos de teclado del shell ----------
+    // ---------- the shell's keyboard shortcuts ----------
 
     [RelayCommand]
     private void NextTab()
@@ -275,14 +275,14 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         dialog.ShowDialog();
     }
 
-    // ---------- zoom del timeline ----------
+    // ---------- timeline zoom ----------
 
     [ObservableProperty]
     private double _timelineZoom = 1.0;
 
     partial void OnTimelineZoomChanged(double value)
     {
-        // Persistencia directa desde el VM: load → cambio → save.
+        // Persisted straight from the VM: load → change → save.
         try
         {
             var s = SettingsStore.Load();

@@ -9,7 +9,7 @@ using Wpf.Ui.Controls;
 
 namespace AutoFlowMacro.UI.Views;
 
-/// <summary>Tools → 流程树 (read-only): renders a <see cref="MacroScript"/> as a hierarchical tree —
+/// <summary>Tools → Structure (read-only): renders a <see cref="MacroScript"/> as a hierarchical tree —
 /// each block shows its kind badge + localized one-line summary (reusing
 /// <see cref="MacroBlockViewModel"/>), and container blocks (<see cref="GroupBlock"/> /
 /// <see cref="LoopBlock"/>) and branch blocks (<see cref="IfImageFoundBlock"/> /

@@ -18,7 +18,7 @@ public partial class ShortcutsDialog : FluentWindow
         InitializeComponent();
 
         var loc = LocalizationService.Instance;
-        // 단축키 스키마 (사용자 입력 X — UI 표시용). 지역화된 텍스트로 빌드.
+        // The shortcut table (not user input; for display only), built from localized text.
         var items = new List<ShortcutItem>
         {
             new(loc["ShortcutGroupFile"], "Ctrl+N",            loc["ShortcutNewTab"]),
